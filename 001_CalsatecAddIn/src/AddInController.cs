@@ -575,10 +575,12 @@ namespace Calsatec.AddIn
                 return false;
             }
 
-            // The internal Shutdown does not touch the running list, so removal happens here.
+            // The internal Shutdown does not touch the running list, so removal happens here,
+            // before the engine's domain starts to unload: Remove compares through the proxy.
+            bool removed = running.Remove(hostEngine);
             Shutdown(hostEngine);
 
-            return running.Remove(hostEngine);  
+            return removed;
         }
 
 
@@ -728,13 +730,14 @@ namespace Calsatec.AddIn
                 engine = GetEngineFromMeta(meta);
                 if (engine != null)
                 {
+                    running.Remove(engine);
                     Shutdown(engine);
                 }
             }
             bool r;
             lock (this.installed)
             {
-                installed.Remove(meta);
+                installed.Remove(FindByName(meta.AddInName));
                 r = true;
             }
             return r;

@@ -283,6 +283,7 @@ namespace  Calsatec.Windows
             {
                 return type == typeof(SortedList<string, Stream>)
                     || type == typeof(MemoryStream)
+                    || type == typeof(Stream)
                     || type == typeof(string)
                     || type == typeof(string[])
                     || type == typeof(Stream[])

@@ -76,6 +76,7 @@ namespace Calsatec.Windows.UI {
     public sealed class GlassWindow : PredefinedWindow {
         public GlassWindow() {
             SetResourceName("Calsatec.Windows.Images.frame04.png");
+            SetupWindow();
         }
     }
 

@@ -1,0 +1,9 @@
+namespace Krento.RollingStones
+{
+    /// <summary>
+    /// Manages the stones; each RollingStoneTask belongs to one manager.
+    /// </summary>
+    public class StonesManager
+    {
+    }
+}

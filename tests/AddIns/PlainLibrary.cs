@@ -1,0 +1,6 @@
+/// <summary>
+/// A library without add-ins.
+/// </summary>
+public class PlainLibrary
+{
+}
