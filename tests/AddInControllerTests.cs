@@ -129,6 +129,7 @@ namespace Krento.Tests
         {
             // the add-in domain's base is the current folder, its cache under TEMP
             string current = Environment.CurrentDirectory;
+            string tempVariable = Environment.GetEnvironmentVariable("TEMP");
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
             Environment.SetEnvironmentVariable("TEMP", temp.Path);
             try
@@ -142,6 +143,7 @@ namespace Krento.Tests
             finally
             {
                 Environment.CurrentDirectory = current;
+                Environment.SetEnvironmentVariable("TEMP", tempVariable);
             }
         }
 

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Krento.Tests
@@ -44,7 +45,7 @@ namespace Krento.Tests
         }
 
         [Fact]
-        public void ServesTheFilesOfItsRootUntilEnter()
+        public async Task ServesTheFilesOfItsRootUntilEnter()
         {
             using (TempFolder temp = new TempFolder())
             using (HttpClient client = new HttpClient())
@@ -61,14 +62,14 @@ namespace Krento.Tests
 
                 foreach (string path in new[] { "/", "/index.html" })
                 {
-                    HttpResponseMessage page = client.GetAsync(site + path).Result;
-                    Assert.Equal("<p>home</p>", page.Content.ReadAsStringAsync().Result);
+                    HttpResponseMessage page = await client.GetAsync(site + path);
+                    Assert.Equal("<p>home</p>", await page.Content.ReadAsStringAsync());
                     Assert.Equal("text/html", page.Content.Headers.ContentType.MediaType);
                 }
-                HttpResponseMessage style = client.GetAsync(site + "/site%20style.css").Result;
-                Assert.Equal("p {}", style.Content.ReadAsStringAsync().Result);
+                HttpResponseMessage style = await client.GetAsync(site + "/site%20style.css");
+                Assert.Equal("p {}", await style.Content.ReadAsStringAsync());
                 Assert.Equal("text/css", style.Content.Headers.ContentType.MediaType);
-                Assert.Equal(HttpStatusCode.NotFound, client.GetAsync(site + "/missing.html").Result.StatusCode);
+                Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync(site + "/missing.html")).StatusCode);
 
                 using (TcpClient raw = new TcpClient("localhost", port))
                 {
@@ -81,7 +82,7 @@ namespace Krento.Tests
         }
 
         [Fact]
-        public void ServesWebContentBesideTheExeByDefault()
+        public async Task ServesWebContentBesideTheExeByDefault()
         {
             int port = FreePort();
             string banner;
@@ -89,7 +90,7 @@ namespace Krento.Tests
             Assert.Equal("Serving " + Path.Combine(ExeFolder, "WebContent") + " on port " + port + ". Press Enter to stop.", banner);
             using (HttpClient client = new HttpClient())
             {
-                string page = client.GetStringAsync("http://localhost:" + port + "/").Result;
+                string page = await client.GetStringAsync("http://localhost:" + port + "/");
                 Assert.Equal(File.ReadAllText(Path.Combine(ExeFolder, "WebContent", "index.html")), page);
             }
             Stop(krento);
