@@ -20,7 +20,6 @@ namespace Calsatec.Windows
         public LayeredWindow()
         {
             FormBorderStyle = FormBorderStyle.None;
-            ShowInTaskbar = false;
             StartPosition = FormStartPosition.Manual;
             SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.OptimizedDoubleBuffer, true);
             CreateCanvas(Width, Height);
