@@ -15,6 +15,7 @@ using System.Runtime.CompilerServices;
 using System.Reflection;
 using System.Drawing;
 using System.ComponentModel;
+using System.Threading;
 
 namespace Calsatec.AddIn
 {
@@ -415,7 +416,7 @@ namespace Calsatec.AddIn
                 {
                     try
                     {
-                        hostEngine.Dispose();
+                        DisposeOutside(hostEngine);
                     }
                     catch(AppDomainUnloadedException)
                     {
@@ -441,6 +442,31 @@ namespace Calsatec.AddIn
                 GC.WaitForPendingFinalizers();
                 GC.Collect();
             }
+        }
+
+        /// <summary>
+        /// Disposes the engine from a thread of its own. The engine's domain unloads itself
+        /// while that thread may still be inside it, and Mono then aborts that thread even after
+        /// it has left the domain; the caller's thread never enters the domain.
+        /// </summary>
+        private static void DisposeOutside(AddInHostEngine hostEngine)
+        {
+            Exception error = null;
+            Thread disposer = new Thread(delegate()
+            {
+                try
+                {
+                    hostEngine.Dispose();
+                }
+                catch (Exception exc) when (!(exc is ThreadAbortException))
+                {
+                    error = exc;
+                }
+            });
+            disposer.Start();
+            disposer.Join();
+            if (error != null)
+                throw error;
         }
 
         /// <summary>
@@ -540,7 +566,7 @@ namespace Calsatec.AddIn
             }
             else
             {
-                hostEngine.Dispose();
+                Shutdown(hostEngine);
                 return null;
             }
         }
