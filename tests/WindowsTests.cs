@@ -43,7 +43,10 @@ namespace Krento.Tests
 
         private static string Read(StreamCollection streams, string id)
         {
-            return new StreamReader(streams.Get(id)).ReadToEnd();
+            // Get hands out the stored stream itself, so reading starts from wherever it was left.
+            Stream stream = streams.Get(id);
+            stream.Position = 0;
+            return new StreamReader(stream).ReadToEnd();
         }
 
         [Fact]
@@ -80,6 +83,7 @@ namespace Krento.Tests
             StreamCollection streams = new StreamCollection();
             streams.Add("a", Text("first"));
             streams.Add("b", Text("second"));
+            streams.SaveToStream(new MemoryStream());
             MemoryStream data = new MemoryStream();
             streams.SerializeToStream(data);
             data.Position = 0;

@@ -288,7 +288,9 @@ namespace  Calsatec.Windows
                     || type == typeof(string[])
                     || type == typeof(Stream[])
                     || type == typeof(byte[])
-                    || type == Comparer<string>.Default.GetType();
+                    || type == Comparer<string>.Default.GetType()
+                    || type == new SortedList<string, Stream>().Keys.GetType()
+                    || type == new SortedList<string, Stream>().Values.GetType();
             }
         }
 
