@@ -61,6 +61,8 @@ namespace Krento.Tests
             Assert.Equal("1.0.0.0", logo.Version);
             Assert.Equal("Unknown", logo.Publisher);
             Assert.Equal(8, logo.Logo.Width);
+            // the search runs in a domain of its own, which takes the add-in assemblies with it
+            Assert.DoesNotContain(AppDomain.CurrentDomain.GetAssemblies(), assembly => assembly.GetName().Name == "SampleAddIn");
         }
 
         [Fact]
@@ -197,6 +199,9 @@ namespace Krento.Tests
         public void StoreSavesLoadsAndReloads()
         {
             controller.InstallAllAvailable();
+            controller.SaveToStore();
+            // a save that fails to serialize leaves the store saved before
+            controller[0].Logo.Dispose();
             controller.SaveToStore();
 
             AddInController loaded = NewController();

@@ -62,6 +62,8 @@ namespace Krento.Tests
                 streams.Remove("c");
                 Assert.Null(streams.Get("c"));
                 streams.SaveToFile(temp.File("streams.dat"));
+                // a save leaves the stored streams ready to read
+                Assert.Equal("second", new StreamReader(streams.Get("b")).ReadToEnd());
 
                 StreamCollection loaded = new StreamCollection();
                 loaded.LoadFromFile(temp.File("missing.dat"));

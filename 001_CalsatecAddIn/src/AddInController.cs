@@ -278,19 +278,22 @@ namespace Calsatec.AddIn
         /// </summary>
         public void SaveToStore()
         {
-            // The whole installed list overwrites the store file on every save. Serialization
-            // errors are swallowed, but IO exceptions from opening the file propagate.
+            // The whole installed list overwrites the store file on every save. The list is
+            // serialized into memory first, so a serialization error, which is swallowed, leaves
+            // the file as it was; IO exceptions from writing the file propagate.
             if (!EnsureStoreFolder()) return;
             String fileName = ResolveStoreFile();
             try
             {
                 XmlSerializer ser = new XmlSerializer(typeof(AddInStore));
-                using (StreamWriter writer = new StreamWriter(fileName))
+                MemoryStream data = new MemoryStream();
+                using (StreamWriter writer = new StreamWriter(data))
                 {
                     AddInStore store = new AddInStore(installed.ToArray());
                     ser.Serialize(writer, store);
                     writer.Close();
                 }
+                File.WriteAllBytes(fileName, data.ToArray());
             }
             catch (InvalidOperationException)
             {
@@ -495,9 +498,9 @@ namespace Calsatec.AddIn
                 Evidence evidence = AppDomain.CurrentDomain.Evidence;
                 ads.ApplicationBase = Environment.CurrentDirectory;
                 // This takes the last folder name of the root as the private bin path, relative to
-                // ApplicationBase. For example, "C:\App\AddIns\" gives "AddIns", but
-                // "C:\App\AddIns" without the trailing separator gives "App".
-                string privatePath = Path.GetDirectoryName(addInRootFolder);
+                // ApplicationBase. For example, "C:\App\AddIns\" and "C:\App\AddIns" both give
+                // "AddIns".
+                string privatePath = addInRootFolder.TrimEnd(Path.DirectorySeparatorChar);
                 privatePath = privatePath.Substring(privatePath.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                 ads.PrivateBinPath = privatePath;
                 
@@ -553,6 +556,12 @@ namespace Calsatec.AddIn
             catch (AddInActivationException)
             {
                 initialized = false;
+            }
+            catch
+            {
+                // Any other exception is passed on once the engine and its domain are released.
+                Shutdown(hostEngine);
+                throw;
             }
             // Only engines that initialized are tracked in running. A failed engine is disposed
             // and null is returned.

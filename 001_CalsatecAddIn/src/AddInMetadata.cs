@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.ComponentModel;
 using System.Drawing;
+using System.Runtime.Serialization;
 using System.Xml.Serialization;
 
 namespace Calsatec.AddIn
@@ -10,6 +11,7 @@ namespace Calsatec.AddIn
     /// Defines an metadata object for an addin.
     /// </summary>
     [XmlType("AddIn")]
+    [Serializable]
     public class AddInMetadata : IDisposable
     {
         /// <summary>
@@ -22,7 +24,11 @@ namespace Calsatec.AddIn
         private string publisher; 
         private string assemblyName; 
         private string className;
+        [NonSerialized]
         private Image logo;
+        // Carries the logo between application domains, where an Image would only travel as a
+        // proxy to the domain that made it.
+        private byte[] logoBytes;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="AddInMetadata"/> class using the specified parameter.
@@ -264,6 +270,19 @@ namespace Calsatec.AddIn
         {
             Dispose(true);
             GC.SuppressFinalize(this);
+        }
+
+        [OnSerializing]
+        private void OnSerializing(StreamingContext context)
+        {
+            logoBytes = LogoByteArray;
+        }
+
+        [OnDeserialized]
+        private void OnDeserialized(StreamingContext context)
+        {
+            LogoByteArray = logoBytes;
+            logoBytes = null;
         }
 
     }

@@ -16,7 +16,7 @@ namespace Calsatec.AddIn
     /// This class is roughly derived from the SharpDevelop add-in reference implementation. It provides a consisten way to look for add-ins.
     /// </summary>
     [Serializable()]
-    sealed class AddInScout
+    sealed class AddInScout : MarshalByRefObject
     {
         /// <summary>
         /// The pattern "*" plus this extension is used for Directory.GetFiles.
@@ -419,7 +419,7 @@ namespace Calsatec.AddIn
                 AssemblyName assemblyNamed = new AssemblyName(assemblyRef);
                 AssemblyName assemblyName = assembly.GetName();
                 
-                if ( (assemblyNamed.Name == assemblyName.Name) && (assemblyNamed.Version.Major == assemblyName.Version.Major) && (assemblyNamed.Version.MajorRevision == assemblyName.Version.MajorRevision))
+                if ( (assemblyNamed.Name == assemblyName.Name) && (assemblyNamed.Version == null || (assemblyNamed.Version.Major == assemblyName.Version.Major) && (assemblyNamed.Version.MajorRevision == assemblyName.Version.MajorRevision)))
                 {
                     return assembly;
                 }

@@ -116,10 +116,11 @@ namespace  Calsatec.Windows
                 bw.Write(this.streamList.Keys[i]);
                 Stream s = this.streamList.Values[i];
                 // The position is reset so the whole text is written, whatever callers of Get have
-                // already read.
+                // already read, and again after it so Get hands the stream out ready to read.
                 s.Position = 0;
                 StreamReader sr = new StreamReader(s);
                 string t = sr.ReadToEnd();
+                s.Position = 0;
                 bw.Write(t);
             }
             // Flush pushes the data to the caller's stream, which stays open because the writer is

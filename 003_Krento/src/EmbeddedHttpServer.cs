@@ -94,7 +94,9 @@ namespace Krento {
 		RegistryKey rootkey = Registry.ClassesRoot;
 		for (int i = 0; i < paths.Length; i++)
 		{
+			RegistryKey parent = rootkey;
 			rootkey = rootkey.OpenSubKey(paths[i], false);
+			parent.Close();
 			if (rootkey == null)
 			{
 				return null;
@@ -102,6 +104,7 @@ namespace Krento {
 			if (i == paths.Length - 1)
 			{
 				result = rootkey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
+				rootkey.Close();
 				return result;
 			}
 		}
