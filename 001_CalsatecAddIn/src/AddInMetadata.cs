@@ -272,12 +272,18 @@ namespace Calsatec.AddIn
             GC.SuppressFinalize(this);
         }
 
+        /// <summary>
+        /// Takes the logo's bytes along when the instance is serialized to another domain.
+        /// </summary>
         [OnSerializing]
         private void OnSerializing(StreamingContext context)
         {
             logoBytes = LogoByteArray;
         }
 
+        /// <summary>
+        /// Rebuilds the logo in this domain from the bytes taken along.
+        /// </summary>
         [OnDeserialized]
         private void OnDeserialized(StreamingContext context)
         {

@@ -327,7 +327,7 @@ namespace Calsatec.AddIn
             string assRef = args.Name;
             
             // Answers resolve requests only with assemblies already loaded in the domain that runs
-            // the handler.
+            // the handler, which is the caller's, where the scout that FindAddIns hooks up lives.
             Assembly ass = InternalHelper.FindLoadedAssembly(assRef);
             return ass;
         }
