@@ -11,7 +11,7 @@ using System.IO;
 
 namespace Calsatec.AddIn
 {
-    #region AddInScoult class
+    #region AddInScout class
     /// <summary>
     /// This class is roughly derived from the SharpDevelop add-in reference implementation. It provides a consisten way to look for add-ins.
     /// </summary>
@@ -66,15 +66,15 @@ namespace Calsatec.AddIn
         /// </summary>
         /// <param name="path"></param>
         /// <returns></returns>
-        [System.Security.Permissions.PermissionSet(System.Security.Permissions.SecurityAction.Demand, Name="FullTrust")]
+        [PermissionSet(SecurityAction.Demand, Name="FullTrust")]
         [SecurityTreatAsSafe]
         [SecurityCritical]
         static string GetFullPath(string path) 
         {
             // Asserts path discovery for all files, so that Path.GetFullPath is not blocked by a
             // stack walk in partial trust. The assert lasts until this method returns.
-            System.Security.Permissions.FileIOPermission fp = new System.Security.Permissions.FileIOPermission(System.Security.Permissions.PermissionState.None); 
-            fp.AllFiles = System.Security.Permissions.FileIOPermissionAccess.PathDiscovery;
+            FileIOPermission fp = new FileIOPermission(PermissionState.None); 
+            fp.AllFiles = FileIOPermissionAccess.PathDiscovery;
             fp.Assert();
             
             return Path.GetFullPath(path);
@@ -86,7 +86,7 @@ namespace Calsatec.AddIn
         ///<param name="searchPath">searchpath folder</param>
         [SecurityCritical]
         [SecurityTreatAsSafe]
-        [System.Security.Permissions.PermissionSet(System.Security.Permissions.SecurityAction.Demand, Name="FullTrust")]
+        [PermissionSet(SecurityAction.Demand, Name="FullTrust")]
         internal static bool ValidateSearchPath(string searchPath)
         {
             // Null or empty is rejected before building the permission, which would throw on such
@@ -96,12 +96,10 @@ namespace Calsatec.AddIn
                 return false;
             }
             
-            string validPath = searchPath;
-                        
-            FileIOPermission fp = new FileIOPermission(System.Security.Permissions.FileIOPermissionAccess.Read, validPath);
+            FileIOPermission fp = new FileIOPermission(FileIOPermissionAccess.Read, searchPath);
             fp.Assert();
             
-            if (!Directory.Exists(validPath))
+            if (!Directory.Exists(searchPath))
             {
                 return false;
             }
@@ -124,8 +122,7 @@ namespace Calsatec.AddIn
                 object[] attrib = assembly.GetCustomAttributes(typeof(AddInAssemblyAttribute), false);
                 if (attrib != null && attrib.Length > 0)
                 {
-                    AddInAssemblyAttribute aaa = (AddInAssemblyAttribute) attrib[0];
-                    return aaa;
+                    return (AddInAssemblyAttribute) attrib[0];
                 }
                 else {
                     return null;
@@ -142,8 +139,7 @@ namespace Calsatec.AddIn
         {
             if (assembly == null) return null;
             // Does not throw on a missing type, and ignores case. Returns null when not found.
-            Type t = assembly.GetType(typeName, false, true);
-            return t;
+            return assembly.GetType(typeName, false, true);
         }
         
         #region GetTypeAttributes
@@ -242,17 +238,17 @@ namespace Calsatec.AddIn
                         	continue;
                         }
                         
-                        AddInAssemblyAttribute aaa = GetAssemblyAttribute(testAssembly);
-                        if (aaa != null) 
+                        AddInAssemblyAttribute assemblyAttribute = GetAssemblyAttribute(testAssembly);
+                        if (assemblyAttribute != null) 
                         {
-                            string typeName = aaa.Name;
+                            string typeName = assemblyAttribute.Name;
                             if (!string.IsNullOrEmpty(typeName)) 
                             {
                                 Type t = LoadTypeFromAssembly(typeName, testAssembly);
                                 if (t != null && IsTypeVisible(t))
                                 {
-                                    AddInAttribute aa = GetAddInAttribute(t);
-                                    if (aa != null) 
+                                    AddInAttribute addInAttribute = GetAddInAttribute(t);
+                                    if (addInAttribute != null) 
                                     {
                                         // Ok, we have got a valid candidate addin. Does it implements the needed interface?
                                         if (t.GetInterface(typeof(ICalsatecAddIn).FullName) != null)
@@ -263,17 +259,17 @@ namespace Calsatec.AddIn
                                                 // An empty or null addInName returns every add-in
                                                 // found. Otherwise the match is on the attribute
                                                 // Name, ignoring case.
-                                                ok = string.Equals(addInName, aa.Name, StringComparison.OrdinalIgnoreCase);
+                                                ok = string.Equals(addInName, addInAttribute.Name, StringComparison.OrdinalIgnoreCase);
                                             }
                                             else {
                                                 ok = true;
                                             }
                                             
                                             if (ok) {
-                                                AddInMetadata addMeta= new AddInMetadata(aa.Name);
-                                                addMeta.Description = aa.Description;
-                                                addMeta.Publisher = aa.Publisher;
-                                                addMeta.Version = aa.Version;
+                                                AddInMetadata addMeta= new AddInMetadata(addInAttribute.Name);
+                                                addMeta.Description = addInAttribute.Description;
+                                                addMeta.Publisher = addInAttribute.Publisher;
+                                                addMeta.Version = addInAttribute.Version;
 												// Only the file name is stored, without the folder.
 												addMeta.AssemblyName = Path.GetFileName(file);
                                                 addMeta.ClassName = typeName;
@@ -303,8 +299,8 @@ namespace Calsatec.AddIn
         [SecurityCritical()]
         public List<AddInMetadata> FindAddIns(string searchPath)
         {
-            // The cast picks the overload that takes a name. A null name returns every add-in.
-            return FindAddIns(searchPath, (string) null);
+            // A null name returns every add-in.
+            return FindAddIns(searchPath, null);
         }
         
         public AddInMetadata FindAddIn(string searchPath, string addInName)
@@ -324,12 +320,9 @@ namespace Calsatec.AddIn
         [SecurityCritical()]
         internal Assembly ResolveAssembly(object sender, ResolveEventArgs args)
         {
-            string assRef = args.Name;
-            
             // Answers resolve requests only with assemblies already loaded in the domain that runs
             // the handler, which is the caller's, where the scout that FindAddIns hooks up lives.
-            Assembly ass = InternalHelper.FindLoadedAssembly(assRef);
-            return ass;
+            return InternalHelper.FindLoadedAssembly(args.Name);
         }
         
         [SecurityCritical()]
@@ -359,7 +352,7 @@ namespace Calsatec.AddIn
 
                     string exeLocation = Assembly.GetExecutingAssembly().Location;
 
-                    // AddInScoult instances is added to the remote domain
+                    // AddInScout instances is added to the remote domain
                     AddInScout scout = (AddInScout) domain.CreateInstanceFromAndUnwrap(exeLocation, typeof(AddInScout).FullName);
                     // A proxy call. The extension must be copied because the remote instance
                     // starts with the default.
@@ -416,10 +409,10 @@ namespace Calsatec.AddIn
                 
                 // Parsing the reference on every iteration can throw on a malformed name.
                 // FindLoadedAssembly does not catch this.
-                AssemblyName assemblyNamed = new AssemblyName(assemblyRef);
+                AssemblyName referenceName = new AssemblyName(assemblyRef);
                 AssemblyName assemblyName = assembly.GetName();
                 
-                if ( (assemblyNamed.Name == assemblyName.Name) && (assemblyNamed.Version == null || (assemblyNamed.Version.Major == assemblyName.Version.Major) && (assemblyNamed.Version.MajorRevision == assemblyName.Version.MajorRevision)))
+                if ( (referenceName.Name == assemblyName.Name) && (referenceName.Version == null || (referenceName.Version.Major == assemblyName.Version.Major) && (referenceName.Version.MajorRevision == assemblyName.Version.MajorRevision)))
                 {
                     return assembly;
                 }
@@ -432,11 +425,9 @@ namespace Calsatec.AddIn
         public static System.Guid NewGuid()
         {
             Guid gid = Guid.Empty;
-            
-            int error = 0;
 
             // CoCreateGuid returns an HRESULT. Any non-zero value is treated as failure.
-            error = NativeMethods.CoCreateGuid(ref gid);
+            int error = NativeMethods.CoCreateGuid(ref gid);
             if (error != 0)
             {
                 throw new Win32Exception(Marshal.GetLastWin32Error(), Properties.Resources.NewGUIDError);
