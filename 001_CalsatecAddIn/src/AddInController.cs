@@ -533,8 +533,7 @@ namespace Calsatec.AddIn
             hostDomain.Load(hostAssembly.FullName);
             string[] ctorArg = new string[] { assemblyName, className };
 
-            AddInHostEngine hostEngine;
-            hostEngine = (AddInHostEngine)Activator.CreateInstance(
+            AddInHostEngine hostEngine = (AddInHostEngine)Activator.CreateInstance(
                 hostDomain, hostType.Assembly.FullName,
                 hostType.FullName, false, BindingFlags.Instance | BindingFlags.Public, null,
                 ctorArg, null, null, null).Unwrap();
@@ -726,7 +725,6 @@ namespace Calsatec.AddIn
         /// </summary>
         public bool InstallAddIn(AddInMetadata meta)
         {
-            bool r;
             if (!IsInstalled(meta))
             {
                 lock (this.installed)
@@ -734,7 +732,6 @@ namespace Calsatec.AddIn
                     // A clone is stored, so later changes to the caller's object do not affect the
                     // installed entry.
                     installed.Add(meta.Clone());
-                    r = true;
                 }
             }
             else
@@ -742,7 +739,7 @@ namespace Calsatec.AddIn
                 return false;
                 
             }
-            return r;
+            return true;
         }
 
         /// <summary>
@@ -769,13 +766,11 @@ namespace Calsatec.AddIn
                     Shutdown(engine);
                 }
             }
-            bool r;
             lock (this.installed)
             {
                 installed.Remove(FindByName(meta.AddInName));
-                r = true;
             }
-            return r;
+            return true;
         }
 
         /// <summary>

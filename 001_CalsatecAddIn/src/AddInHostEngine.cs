@@ -239,9 +239,7 @@ namespace Calsatec.AddIn
                 this.token = 0;
                 SecurityPermission permission = new SecurityPermission(SecurityPermissionFlag.ControlThread);
                 permission.Assert();
-                ThreadStart ts = new ThreadStart(AppDomainUnload);
-                Thread t = new Thread(ts);
-                t.Start();
+                new Thread(AppDomainUnload).Start();
             }
         }
 
@@ -272,7 +270,6 @@ namespace Calsatec.AddIn
                 if (string.IsNullOrEmpty(name))
                     return true;
 
-                name = configurationFileName;
                 // Read access is asserted only for this one file, for the read below.
                 FileIOPermission perm = new FileIOPermission(FileIOPermissionAccess.Read | FileIOPermissionAccess.PathDiscovery, name);
                 perm.Assert();
@@ -357,11 +354,9 @@ namespace Calsatec.AddIn
         [SecurityCritical()]
         internal Assembly ResolveAssembly(object sender, ResolveEventArgs args)
         {
-            string fullText = args.Name;
             // Only assemblies already loaded are returned; nothing is loaded from disk here. A
             // null result leaves the load to fail as it otherwise would.
-            Assembly result = InternalHelper.FindLoadedAssembly(fullText);
-            return result;
+            return InternalHelper.FindLoadedAssembly(args.Name);
         }
 
         /// <summary>

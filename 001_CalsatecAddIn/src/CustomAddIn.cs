@@ -339,9 +339,7 @@ namespace Calsatec.AddIn
         {
             // Only loads settings. Startup is called separately by the host, and only when this
             // returns true.
-            bool result = LoadSettings();     
-            
-            return result;
+            return LoadSettings();
         }
 
         /// <summary>
@@ -352,8 +350,7 @@ namespace Calsatec.AddIn
             // Shutdown runs first so the add-in can put its final values into the configuration
             // block before it is saved. If Shutdown throws, the save is skipped.
             Shutdown();
-            bool result = SaveSettings();
-            return result;
+            return SaveSettings();
         }
         #endregion
     }
