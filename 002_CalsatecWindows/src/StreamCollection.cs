@@ -108,7 +108,7 @@ namespace  Calsatec.Windows
             // The layout is an Int32 count, then a key string and a text string for each entry,
             // each with a length prefix. For example, one entry "a" holding "hi" takes 4 + (1+1) +
             // (1+2) = 9 bytes.
-            bw.Write((int)count);
+            bw.Write(count);
             for (int i = 0; i < count; i++)
             {
                 // Keys are written in the SortedList's sorted order, so the file order is the key

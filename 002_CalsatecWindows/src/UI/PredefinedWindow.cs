@@ -16,11 +16,10 @@ namespace Calsatec.Windows.UI {
         }
 
         private void LoadBackgroundImage() {
-            string name = resourceName;
-            if (string.IsNullOrEmpty(name)) return;
+            if (string.IsNullOrEmpty(resourceName)) return;
             // Loads a manifest resource from the assembly holding ToolboxImages, so the name must
             // be the full embedded resource name.
-            background = new Bitmap(typeof(ToolboxImages), name);
+            background = new Bitmap(typeof(ToolboxImages), resourceName);
         }
 
         public Image Background {
