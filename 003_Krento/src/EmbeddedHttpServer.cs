@@ -70,10 +70,8 @@ namespace Krento {
 				{
 					path = GlobalSettings.ServerRoot;
 				}
-				string exeFile = Assembly.GetEntryAssembly().Location;
-				string exePath = Path.GetDirectoryName(exeFile);
-				exePath = Path.Combine(exePath, path);
-				serverRoot = exePath;
+				string exePath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+				serverRoot = Path.Combine(exePath, path);
 			}
 			return serverRoot;
 		}
@@ -85,31 +83,29 @@ namespace Krento {
 	/// </summary>
 	private static object ReadRegistry(string path, string valueName)
 	{
-		object result;
 		string[] paths = path.Split(new char[] { '\\' });
 		if (paths == null || paths.Length == 0)
 		{
 			return null;
 		}
-		RegistryKey rootkey = Registry.ClassesRoot;
+		RegistryKey key = Registry.ClassesRoot;
 		for (int i = 0; i < paths.Length; i++)
 		{
-			RegistryKey parent = rootkey;
-			rootkey = rootkey.OpenSubKey(paths[i], false);
+			RegistryKey parent = key;
+			key = key.OpenSubKey(paths[i], false);
 			parent.Close();
-			if (rootkey == null)
+			if (key == null)
 			{
 				return null;
 			}
 			if (i == paths.Length - 1)
 			{
-				result = rootkey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
-				rootkey.Close();
+				object result = key.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
+				key.Close();
 				return result;
 			}
 		}
-		result = null;
-		return result;
+		return null;
 	}
 
 	internal static bool SameText(string s1, string s2)
@@ -124,34 +120,34 @@ namespace Krento {
 	internal static string GetContentType(string file)
 	{
 		object o;
-		string extention = Path.GetExtension(file);
-		if (SameText(extention, ".html"))
+		string extension = Path.GetExtension(file);
+		if (SameText(extension, ".html"))
 		{
 			return "text/html";
 		}
-		else if (SameText(extention, ".css"))
+		else if (SameText(extension, ".css"))
 		{
 			return "text/css";
 		}
-		else if (SameText(extention, ".png"))
+		else if (SameText(extension, ".png"))
 		{
 			return "image/png";
 		}
-		else if (SameText(extention, ".jpg"))
+		else if (SameText(extension, ".jpg"))
 		{
 			return "image/jpeg";
 		}
-		else if (SameText(extention, ".js"))
+		else if (SameText(extension, ".js"))
 		{
 			return "text/javascript";
 		}
-		else if (SameText(extention, ".cur"))
+		else if (SameText(extension, ".cur"))
 		{
 			return "image/x-win-bitmap";
 		}
 		else
 		{
-			o = EmbeddedHttpServer.ReadRegistry(Path.GetExtension(file), "Content Type");
+			o = EmbeddedHttpServer.ReadRegistry(extension, "Content Type");
 			if (o == null)
 			{
 				return string.Empty;
